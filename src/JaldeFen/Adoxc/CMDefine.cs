@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using DalbeNo.Kernel;
+using JaldeFen.Adoxc.Com64;
 
 namespace JaldeFen.Adoxc
 {

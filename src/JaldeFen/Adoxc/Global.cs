@@ -8,7 +8,7 @@ using System.Timers;
 
 using DalbeNo.Kernel;
 
-namespace JaldeFen.Adoxc
+namespace JaldeFen.Adoxc.Com64
 {
     /// <summary>
     /// Static holder for connection settings, lookup caches and the licence flag shared by the

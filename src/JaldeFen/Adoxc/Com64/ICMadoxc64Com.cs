@@ -41,12 +41,12 @@ namespace JaldeFen.Adoxc.Com64
         }
         public void Server(String serverName)
         {
-            Init(serverName, "ENCODED_DB_USER_PLACEHOLDER", "ENCODED_DB_PASSWORD_PLACEHOLDER");
+            Init(serverName, "227.7S501.4S669.3S920S1276.5S1656S1593.9S", "227.7S501.4S669.3S920S1276.5S1656S1593.9S993.6S1076.4S");
         }
 
         public void ServerTLS12(String serverName)
         {
-            Init(serverName, "ENCODED_DB_USER_PLACEHOLDER", "ENCODED_DB_PASSWORD_PLACEHOLDER", true);
+            Init(serverName, "227.7S501.4S669.3S920S1276.5S1656S1593.9S", "227.7S501.4S669.3S920S1276.5S1656S1593.9S993.6S1076.4S", true);
         }
 
         /// <summary>
