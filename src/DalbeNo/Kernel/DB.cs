@@ -55,26 +55,26 @@ namespace DalbeNo.Kernel
         /// <param name="PrimaryKeys">主索引欄位字串陣列</param>
         public static void CreateDTDAByTableName(string TableName,string[] PrimaryKeys)
         {
-            if (DataTables.ContainsKey(TableName))
+			string PureTableName = TableName;
+			if (TableName.Contains(".."))
+			{
+				PureTableName = TableName.Split(new string[] { ".." }, StringSplitOptions.RemoveEmptyEntries)[1];
+			}
+            if (DataTables.ContainsKey(PureTableName))
             {
-                DataTables[TableName].Dispose();
-                DataTables.Remove(TableName);
+                DataTables[PureTableName].Dispose();
+                DataTables.Remove(PureTableName);
             }
-            if (DataAdapter.ContainsKey(TableName))
+            if (DataAdapter.ContainsKey(PureTableName))
             {
-                DataAdapter[TableName].Dispose();
-                DataAdapter.Remove(TableName);
+                DataAdapter[PureTableName].Dispose();
+                DataAdapter.Remove(PureTableName);
             }
             SqlDataAdapter da = new SqlDataAdapter("select * from " + TableName, DalbeNo.Kernel.DB.GlobalConn);
             SqlCommandBuilder cb = new SqlCommandBuilder(da);
             da.InsertCommand = cb.GetInsertCommand();
             da.UpdateCommand = cb.GetUpdateCommand();
             da.DeleteCommand = cb.GetDeleteCommand();
-			string PureTableName = TableName;
-			if (TableName.Contains(".."))
-			{
-				PureTableName = TableName.Split(new string[] { ".." }, StringSplitOptions.RemoveEmptyEntries)[1];
-			}
 			DataTable dt = new DataTable(PureTableName);
             da.Fill(dt);
             if (PrimaryKeys.Length > 0)

@@ -768,7 +768,7 @@ namespace DalbeNo.Kernel
                         retStr = retStr + OriginalStr.Substring(i, bSharpInd - i);
                     }
                     i = bSharpInd;
-                    eSharpInd = OriginalStr.IndexOf(EndTag, i + StartTag.Length - 1);
+                    eSharpInd = OriginalStr.IndexOf(EndTag, i + StartTag.Length);
                     if (eSharpInd == -1)
                     {
                         retStr = retStr + OriginalStr.Substring(i, OriginalStr.Length - i);
@@ -839,7 +839,7 @@ namespace DalbeNo.Kernel
                         retStr = retStr + OriginalStr.Substring(i, bSharpInd - i);
                     }
                     i = bSharpInd;
-                    eSharpInd = OriginalStr.IndexOf(EndTag, i + StartTag.Length - 1);
+                    eSharpInd = OriginalStr.IndexOf(EndTag, i + StartTag.Length);
                     if (eSharpInd == -1)
                     {
                         retStr = retStr + OriginalStr.Substring(i, OriginalStr.Length - i);
@@ -917,7 +917,7 @@ namespace DalbeNo.Kernel
                         retStr = retStr + OriginalStr.Substring(i, bSharpInd - i);
                     }
                     i = bSharpInd;
-                    eSharpInd = OriginalStr.IndexOf(EndTag, i + StartTag.Length - 1);
+                    eSharpInd = OriginalStr.IndexOf(EndTag, i + StartTag.Length);
                     if (eSharpInd == -1)
                     {
                         retStr = retStr + OriginalStr.Substring(i, OriginalStr.Length - i);

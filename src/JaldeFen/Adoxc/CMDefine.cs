@@ -396,10 +396,10 @@ left JOIN sysclece [2]
 ON [1].條件編號 = [2].條件編號
 left JOIN sysdisher [3]
 ON [1].條件編號=[3].條件編號
-WHERE [3].哪一面='H' AND (([2].權限 = '\\系統的' and [2].使用者名稱 = '\\系統的')
-     OR ([2].權限 = '\\管理者' and [2].使用者名稱 = '\\管理者')
-     OR ([2].權限 = '\\使用者' AND [2].使用者名稱 = '{0}')
-     OR ([2].權限 = '\\系統的' and [2].使用者名稱 = '{0}'))";
+WHERE [3].哪一面='H' AND (([2].權限 = '\系統的' and [2].使用者名稱 = '\系統的')
+     OR ([2].權限 = '\管理者' and [2].使用者名稱 = '\管理者')
+     OR ([2].權限 = '\使用者' AND [2].使用者名稱 = '{0}')
+     OR ([2].權限 = '\系統的' and [2].使用者名稱 = '{0}'))";
 
                     cmd = string.Format(cmd, Global.CpuName());
                     DB.QueryDataTable(f_IndexStock, cmd, cnn);

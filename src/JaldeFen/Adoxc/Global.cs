@@ -197,8 +197,6 @@ namespace JaldeFen.Adoxc.Com64
             {
                 CMSysLog.AddProgramUseCount(ProgName, CpuName(), cnn);
 
-                // UnableTables may return null, and Contains on null then throws, which the catch
-                // below turns into a null return for the whole call.
                 Queue<string> unableTable = UnableTables();
 
                 foreach (string tbName in tbNames)
@@ -229,14 +227,14 @@ namespace JaldeFen.Adoxc.Com64
 
         /// <summary>
         /// The setting holds an encoded comma list of blocked CMenuIDs; empty entries are dropped,
-        /// so "a,,b" gives a and b.
+        /// so "a,,b" gives a and b. No setting blocks no table.
         /// </summary>
         private static Queue<string> UnableTables()
         {
             string unable = CMsysdata.GetSetting("JaldefenServer", "TYPE", "MainTable");
             if (unable == "")
             {
-                return null;
+                return new Queue<string>();
             }
             unable = DB.DeCMCode(unable);
             return new Queue<string>(unable.Split(new string[] { ",", }, StringSplitOptions.RemoveEmptyEntries));
@@ -257,13 +255,11 @@ namespace JaldeFen.Adoxc.Com64
                 string SordTxt = FormatSQL.Substring(I, J - I + 1);
                 // Fields are comma separated with empty entries kept, so "<CM產業,12,U>" gives 產業,
                 // 12 and U. A placeholder with too few fields throws IndexOutOfRange.
-                string[] InvokeString = SordTxt.Replace("<CM", "").Replace(">", "")
+                string[] InvokeString = SordTxt.Substring(3).Replace(">", "")
                     .Split(new string[] { "," }, StringSplitOptions.None);
 
                 HashSet<string> dataTicker = new HashSet<string>();
-                // The placeholder type is matched case-sensitively here, but the search above
-                // ignores case. A type that matches no case keeps this single "" element and
-                // becomes ('').
+                // A type that matches no case keeps this single "" element and becomes ('').
                 dataTicker.Add("");
                 string dynamicSql = "";
                 switch (InvokeString[0])
