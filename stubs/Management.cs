@@ -56,11 +56,7 @@ namespace System.Management
         static IEnumerable<string> Disks() =>
             Directory.GetDirectories("/sys/block").Where(d => Directory.Exists(d + "/device")).OrderBy(d => d, StringComparer.Ordinal);
 
-        static string Read(string file)
-        {
-            try { return File.Exists(file) ? File.ReadAllText(file).Trim() : null; }
-            catch (UnauthorizedAccessException) { return null; }
-        }
+        static string Read(string file) => File.Exists(file) ? File.ReadAllText(file).Trim() : null;
 
         // CPUID leaf 1 as WMI writes it: the feature bits (EDX) then the signature (EAX), in hex.
         static readonly string[] EdxFlags = ("fpu vme de pse tsc msr pae mce cx8 apic - sep mtrr pge mca cmov " +
