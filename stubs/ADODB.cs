@@ -23,8 +23,6 @@ namespace ADODB
             var b = new DbConnectionStringBuilder { ConnectionString = ConnectionString };
             b.Remove("Provider");
             b.Remove("DataTypeCompatibility");
-            if (!string.IsNullOrEmpty(UserID)) b["User ID"] = UserID;
-            if (!string.IsNullOrEmpty(Password)) b["Password"] = Password;
             Sql = new SqlConnection(b.ConnectionString);
             Sql.Open();
         }
@@ -47,9 +45,8 @@ namespace ADODB
             using (var cmd = new SqlCommand((string)Source, cnn.Sql))
             {
                 cmd.CommandTimeout = cnn.CommandTimeout;
-                var table = new DataTable();
-                table.Load(cmd.ExecuteReader());
-                rows = table;
+                rows = new DataTable();
+                rows.Load(cmd.ExecuteReader());
                 position = 0;
             }
         }
