@@ -31,12 +31,16 @@ namespace BackEnd.Tests
             Registry.CurrentUser.DeleteSubKeyTree(ServersKey, false);
             Assert.Contains("Initial Catalog=northwind;", DB.GetConnString());
             Assert.DoesNotContain(DB.GetConnString(), Servers);
+            Assert.DoesNotContain("Password", DB.GetConnString());
 
             PointServersAtStandIn();
             var taken = new[] { DB.GetConnString(), DB.GetConnString(), DB.GetConnString() };
             Assert.Equal(Servers, taken.Take(2).OrderBy(s => s.Length));
             Assert.Equal(taken[0], taken[2]);
 
+            var typed = new DataTable();
+            typed.Columns.Add("n", typeof(int));
+            Assert.Throws<Exception>(() => DB.QueryDataTable(typed, "SELECT 'x' AS n"));
             var dt = new DataTable();
             DB.QueryDataTable(dt, "SELECT GETDate()");
             Assert.IsType<DateTime>(dt.Rows[0][0]);
@@ -62,6 +66,10 @@ namespace BackEnd.Tests
                 Assert.Equal("台積電", dt.Rows.Cast<DataRow>().Single()["setting"]);
                 var error = Assert.Throws<Exception>(() => DB.QueryDataTable(new DataTable(), "select nocol from sysdata", cnn));
                 Assert.StartsWith("QueryDataTable 查詢失敗:", error.Message);
+                var typed = new DataTable();
+                typed.Columns.Add("setting", typeof(int));
+                Assert.Throws<Exception>(() => DB.QueryDataTable(typed, "select setting from sysdata where appname = 'KernelTest'", cnn));
+                DB.QueryDataTable(dt, "select appname from sysdata where appname = 'KernelTest'", cnn);
             }
         }
 
@@ -191,15 +199,17 @@ namespace BackEnd.Tests
             Assert.Equal("vb", Util.VBGetSetting("UtilTest", "S", "K"));
             Assert.Equal("d", Util.VBGetSetting("UtilTest", "S", "Missing", "d"));
             Assert.Equal("", Util.VBGetSetting("UtilTest", "NoSection", "K"));
+            Assert.Equal("", Util.VBGetSetting("UtilTest", "S", "Missing"));
 
             Util.SetUserSetting("UtilTest", "S", "K", "user");
             Assert.Equal("user", Util.GetUserSetting("UtilTest", "S", "K", ""));
             Assert.Equal("d", Util.GetUserSetting("UtilTest", "S", "Missing", "d"));
-            Assert.Throws<NullReferenceException>(() => Util.GetUserSetting("UtilTest", "S", "Missing", ""));
+            Assert.Equal("", Util.GetUserSetting("UtilTest", "S", "Missing", ""));
 
             Util.SetMachineSetting("UtilTest", "S", "K", "machine");
             Assert.Equal("machine", Util.GetMachineSetting("UtilTest", "S", "K", ""));
             Assert.Equal("d", Util.GetMachineSetting("UtilTest", "S", "Missing", "d"));
+            Assert.Equal("", Util.GetMachineSetting("UtilTest", "S", "Missing", ""));
         }
 
         [Fact]
@@ -221,6 +231,7 @@ namespace BackEnd.Tests
             var objectHistory = new Dictionary<string, object>();
             Assert.Equal("a 5 [@X@] b", Util.ReplaceTag("a [@ INT1 @] [@X@] b", "[@", "@]", objects, objectHistory));
             Assert.Equal(5, Assert.Single(objectHistory).Value);
+            Assert.Equal("5", Util.ReplaceTag("#INT1#", "#", "#", objects));
 
             var strings = new Dictionary<string, string> { { "1", "one" }, { "2", "two" } };
             var stringHistory = new Dictionary<string, string>();
@@ -230,6 +241,7 @@ namespace BackEnd.Tests
             Assert.Equal("open [@1", Util.ReplaceTag("open [@1", "[@", "@]", strings));
 
             Assert.Equal("<1><TWO>", Util.ReplaceTag("{1}{two}", "{", "}", tag => "<" + tag.ToUpper() + ">"));
+            Assert.Equal("<1>", Util.ReplaceTag("#1#", "#", "#", tag => "<" + tag + ">"));
         }
     }
 }

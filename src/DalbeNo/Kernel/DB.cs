@@ -134,7 +134,7 @@ namespace DalbeNo.Kernel
         public static string GetConnString()
         {
             RegistryKey Key = Registry.CurrentUser.OpenSubKey("Software\\DalbeNo\\DBServers");
-            string ConnString = "Data Source=dbserver01.example\\Instance;Initial Catalog=northwind;Persist Security Info=True;User ID=sa;Password=<password>";
+            string ConnString = "Data Source=dbserver01.example\\Instance;Initial Catalog=northwind;Integrated Security=True";
 
             if (Key != null)
             {
@@ -151,6 +151,7 @@ namespace DalbeNo.Kernel
                     if (gCurrDBInd >= gDBList.Length)
                         gCurrDBInd = 0;
                 }
+                Key.Close();
             }
             return ConnString;
         }
@@ -197,8 +198,10 @@ namespace DalbeNo.Kernel
                 }
                 SqlCommand cmd = new SqlCommand(SQL, conn);
                 cmd.CommandTimeout = QueryTimeout;
-                SqlDataReader rdr = cmd.ExecuteReader();
-                QueryResult.Load(rdr);
+                using (SqlDataReader rdr = cmd.ExecuteReader())
+                {
+                    QueryResult.Load(rdr);
+                }
             }
             catch (Exception ex)
             {
@@ -220,8 +223,10 @@ namespace DalbeNo.Kernel
                 }
                 SqlCommand cmd = new SqlCommand(SQL, GlobalConn);
                 cmd.CommandTimeout = QueryTimeout;
-                SqlDataReader rdr = cmd.ExecuteReader();
-                QueryResult.Load(rdr);
+                using (SqlDataReader rdr = cmd.ExecuteReader())
+                {
+                    QueryResult.Load(rdr);
+                }
             }
             catch (Exception ex)
             {

@@ -129,9 +129,9 @@ namespace DalbeNo.Kernel
 
                 return MAC;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.Message;
+                return "";
             }
 
         }
@@ -146,9 +146,9 @@ namespace DalbeNo.Kernel
                 ManagementObject MO = new ManagementObject("Win32_Processor.DeviceID='CPU0'");
                 return MO.GetPropertyValue("ProcessorId").ToString();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.Message;
+                return "";
             }
         }
         /// <summary>
@@ -181,9 +181,9 @@ namespace DalbeNo.Kernel
                 return HD_SerialNo;
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.Message;
+                return "NotFound";
             }
         }
         /// <summary>
@@ -216,9 +216,9 @@ namespace DalbeNo.Kernel
                 }
                 return MB_SerialNo;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.Message;
+                return "NotFound";
             }
         }
 
@@ -600,8 +600,9 @@ namespace DalbeNo.Kernel
                 }
                 else
                 {
-                    returnValue = myKey.GetValue(Key).ToString();
+                    returnValue = Convert.ToString(myKey.GetValue(Key));
                 }
+                myKey.Close();
             }
 
             return returnValue;
@@ -640,8 +641,9 @@ namespace DalbeNo.Kernel
                 }
                 else
                 {
-                    returnValue = myKey.GetValue(Key).ToString();
+                    returnValue = Convert.ToString(myKey.GetValue(Key));
                 }
+                myKey.Close();
             }
 
             return returnValue;
@@ -668,8 +670,9 @@ namespace DalbeNo.Kernel
                 }
                 else
                 {
-                    returnValue = myKey.GetValue(Key).ToString();
+                    returnValue = Convert.ToString(myKey.GetValue(Key));
                 }
+                myKey.Close();
             }
 
             return returnValue;
@@ -684,7 +687,10 @@ namespace DalbeNo.Kernel
         /// <param name="Value">Sting: 欲改寫入 Regsitry 的值</param>
         public static void SetUserSetting(string AppName, string Section, string Key, string Value)
         {
-            Registry.CurrentUser.CreateSubKey("Software\\JaldeFen\\" + AppName + "\\" + Section).SetValue(Key, Value);
+            using (RegistryKey myKey = Registry.CurrentUser.CreateSubKey("Software\\JaldeFen\\" + AppName + "\\" + Section))
+            {
+                myKey.SetValue(Key, Value);
+            }
         }
 
         /// <summary>
@@ -696,7 +702,10 @@ namespace DalbeNo.Kernel
         /// <param name="Value">Sting: 欲改寫入 Regsitry 的值</param>
         public static void SetMachineSetting(string AppName, string Section, string Key, string Value)
         {
-            Registry.LocalMachine.CreateSubKey("Software\\JaldeFen\\" + AppName + "\\" + Section).SetValue(Key, Value);
+            using (RegistryKey myKey = Registry.LocalMachine.CreateSubKey("Software\\JaldeFen\\" + AppName + "\\" + Section))
+            {
+                myKey.SetValue(Key, Value);
+            }
         }
 
         /// <summary>
@@ -710,7 +719,7 @@ namespace DalbeNo.Kernel
             int count = 1;
             while (File.Exists(newName))
             {
-                newName = Path.GetDirectoryName(filename) + @"\"
+                newName = (Path.GetDirectoryName(filename) == "" ? "" : Path.GetDirectoryName(filename) + @"\")
                     + Path.GetFileNameWithoutExtension(filename)
                     + "_" + count.ToString()
                     + Path.GetExtension(filename);
