@@ -10,12 +10,14 @@ namespace ADODB
     public enum CursorLocationEnum { adUseClient = 3 }
     public enum CursorTypeEnum { adOpenKeyset = 1 }
     public enum LockTypeEnum { adLockOptimistic = 3 }
+    public enum ObjectStateEnum { adStateClosed = 0, adStateOpen = 1 }
 
     public class Connection
     {
         internal SqlConnection Sql;
         public int CommandTimeout { get; set; } = 30;
         public CursorLocationEnum CursorLocation { get; set; }
+        public int State => Sql?.State == ConnectionState.Open ? (int)ObjectStateEnum.adStateOpen : (int)ObjectStateEnum.adStateClosed;
 
         /// <summary>Takes an OLE DB string (SQLOLEDB or SQLNCLI11) and drops its provider-only keys.</summary>
         public void Open(string ConnectionString, string UserID, string Password, int Options)

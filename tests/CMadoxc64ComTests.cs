@@ -90,6 +90,8 @@ namespace BackEnd.Tests
             Assert.IsType<DateTime>(client[2]);
             var use = Query("select ProID, FunctionID, CMenuID, UserName from UseTableTime").Rows[0].ItemArray;
             Assert.Equal("15 0 P1 TESTPC", string.Join(" ", use));
+
+            Assert.Equal("2330", Rows(com.GetData("select a.代號 from {0} a join {1} b on a.代號 = b.代號 where a.代號 = '2330'", "股價,股價")));
         }
 
         [Fact]
@@ -145,6 +147,14 @@ namespace BackEnd.Tests
             var com = Open();
             Assert.Equal(codes, Rows(com.GetData(Codes + placeholder + " order by 代號", "股價")));
             Assert.Empty(com.ErrorLog());
+        }
+
+        [Fact]
+        public void GetData_ReportsASamplePlaceholderWhoseTableHasNoSampleTable()
+        {
+            var com = Open();
+            Assert.Equal("", Rows(com.GetData(Codes + "<CM一般,電子,股價樣本,產業別>", "股價")));
+            Assert.Contains(com.ErrorLog(), m => m.EndsWith("字串解析發生例外:動態樣本取得失敗:<CM一般,電子,股價樣本,產業別>"));
         }
 
         [Fact]

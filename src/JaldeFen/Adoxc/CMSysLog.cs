@@ -48,18 +48,19 @@ namespace JaldeFen.Adoxc
                     conn.Open();
                 }
 
-                SqlCommand cmd = new SqlCommand(strSQL, conn);
-                cmd.CommandText = strSQL;
-
-                if (parame != null)
+                using (SqlCommand cmd = new SqlCommand(strSQL, conn))
                 {
-                    foreach (string key in parame.Keys.ToArray())
+                    cmd.CommandText = strSQL;
+
+                    if (parame != null)
                     {
-                        cmd.Parameters.AddWithValue(key, parame[key]);
+                        foreach (string key in parame.Keys.ToArray())
+                        {
+                            cmd.Parameters.AddWithValue(key, parame[key]);
+                        }
                     }
+                    cmd.ExecuteNonQuery();
                 }
-                cmd.ExecuteNonQuery();
-                cmd.Dispose();
             }
             catch (System.Exception e)
             {

@@ -265,8 +265,8 @@ namespace JaldeFen.Adoxc.Com64
                 switch (InvokeString[0])
                 {
                     case "代號":
-                        // When StockGroup fails it returns null and leaves dynamicSql empty, so
-                        // the Join below then throws.
+                        // When StockGroup fails it returns null, and the placeholder is reported
+                        // below.
                         dataTicker = StockGroup(InvokeString[0].ToStockGroupType(), InvokeString[1], ref dynamicSql);
                         break;
                     case "產業":
@@ -299,6 +299,10 @@ namespace JaldeFen.Adoxc.Com64
                     case "一般":
                         dataTicker = StockGroup(InvokeString[2], InvokeString[1], InvokeString[3], ref dynamicSql);
                         break;
+                }
+                if (dataTicker == null)
+                {
+                    throw new Exception("動態樣本取得失敗:" + SordTxt);
                 }
 
                 // A subquery from StockGroup is inlined as "(select ...)". Otherwise the codes

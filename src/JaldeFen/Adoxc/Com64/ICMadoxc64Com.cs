@@ -277,7 +277,7 @@ namespace JaldeFen.Adoxc.Com64
                             continue; //如果找不到對應的表格名稱則跳過不替換TableName
                         }
                         good_table_name = Expansion.DeBrackets(DalbeNo.Kernel.DB.DeCMCode(good_table_name));
-                        viewName2Display.Add(good_table_name, tableName_CM);
+                        viewName2Display[good_table_name] = tableName_CM;
                         FormatSQL = FormatSQL.Replace(std_table_name, "[" + good_table_name + "]");
                     }
                 }
@@ -313,7 +313,10 @@ namespace JaldeFen.Adoxc.Com64
             finally
             {
                 rs.ActiveConnection = null;
-                rcnn.Close();
+                if (rcnn.State == (int)ObjectStateEnum.adStateOpen)
+                {
+                    rcnn.Close();
+                }
             }
 
             return rs;
