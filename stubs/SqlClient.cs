@@ -97,10 +97,6 @@ namespace System.Data.SqlClient
         public int Fill(DataTable dataTable) => Inner.Fill(dataTable);
         public int Update(DataTable dataTable) => Inner.Update(dataTable);
         public void Dispose() => Inner.Dispose();
-
-        // The server runs with NO_BACKSLASH_ESCAPES, as T-SQL reads a backslash: parameters are quoted to match.
-        static string ForMariaDb(string connectionString) =>
-            new MySqlConnectionStringBuilder(connectionString) { NoBackslashEscapes = true }.ConnectionString;
     }
 
     public class SqlCommandBuilder
