@@ -186,7 +186,7 @@ namespace JaldeFen.Adoxc
                     cnn.Open();
                     string queryString = "SELECT appname, sectionname, keyname, setting FROM northwind..sysdata";
                     DB.QueryDataTable(dt_sysdata, queryString, cnn);
-                    dt_sysdata.PrimaryKey = new System.Data.DataColumn[]
+                    dt_sysdata.PrimaryKey = new DataColumn[]
                     {
                         dt_sysdata.Columns["appname"], 
                         dt_sysdata.Columns["sectionname"], 

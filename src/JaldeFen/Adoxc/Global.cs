@@ -429,7 +429,7 @@ namespace JaldeFen.Adoxc.Com64
             HashSet<string> ticker = new HashSet<string>();
             try
             {
-                System.Data.DataTable temp = new System.Data.DataTable();
+                DataTable temp = new DataTable();
                 using (SqlConnection db = new SqlConnection(Global.ConnString))
                 {
                     db.Open();

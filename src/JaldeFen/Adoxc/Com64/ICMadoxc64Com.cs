@@ -12,9 +12,9 @@ using System.Runtime.InteropServices;
 
 namespace JaldeFen.Adoxc.Com64
 {
-    [System.Runtime.InteropServices.Guid("8F90612D-F125-4E40-A3CD-47B6143CEE99")]
-    [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsDual)]
-    [System.Runtime.InteropServices.ComVisible(true)]
+    [Guid("8F90612D-F125-4E40-A3CD-47B6143CEE99")]
+    [InterfaceType(ComInterfaceType.InterfaceIsDual)]
+    [ComVisible(true)]
     public interface ICMadoxc64Com
     {
         ADODB.Recordset GetData(string sql, string TableNames);
@@ -25,9 +25,9 @@ namespace JaldeFen.Adoxc.Com64
         String version();
     }
 
-    [System.Runtime.InteropServices.Guid("5F1EB45A-EA52-4960-8EC8-7AC75448D783")]
-    [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.None)]
-    [System.Runtime.InteropServices.ComVisible(true)]
+    [Guid("5F1EB45A-EA52-4960-8EC8-7AC75448D783")]
+    [ClassInterface(ClassInterfaceType.None)]
+    [ComVisible(true)]
     public class CMadoxc64Com : ICMadoxc64Com
     {
         string MyVersion = "";
@@ -63,8 +63,8 @@ namespace JaldeFen.Adoxc.Com64
 
             try
             {
-                dbId = DalbeNo.Kernel.DB.DeCMCode(enId);
-                dbPW = DalbeNo.Kernel.DB.DeCMCode(enPW);
+                dbId = DB.DeCMCode(enId);
+                dbPW = DB.DeCMCode(enPW);
 
             }
             catch (Exception ex)
@@ -210,7 +210,7 @@ namespace JaldeFen.Adoxc.Com64
 
         public void SetTimeout(int sec)
         {
-            DalbeNo.Kernel.DB.QueryTimeout = sec;
+            DB.QueryTimeout = sec;
             f_Timeout = sec;
         }
         #endregion
@@ -223,7 +223,7 @@ namespace JaldeFen.Adoxc.Com64
             {
                 tableNameAry = tableNames.Split(new[] { ",", "|" }, StringSplitOptions.RemoveEmptyEntries);
             }
-            Queue<String> queTableAuth = global::JaldeFen.Adoxc.Com64.Global.QueryCheckAuth(tableNameAry, cnn);   //先判斷會員是否有權限...
+            Queue<String> queTableAuth = Global.QueryCheckAuth(tableNameAry, cnn);   //先判斷會員是否有權限...
             if (queTableAuth == null)
             {
                 return null;
@@ -261,24 +261,24 @@ namespace JaldeFen.Adoxc.Com64
                             std_table_name = "{" + i.ToString() + "}";
                         }
 
-                        string cmType = global::JaldeFen.Adoxc.Com64.Global.CMNameChange.CMNewTableName(tableName_CM);   //轉換資料類型..
-                        string CMenuId = global::JaldeFen.Adoxc.Com64.Global.CMTableDefine.CMenuID(cmType);
-                        CMSysLog.AddTableUseCount(Global.ProgID, "0", global::JaldeFen.Adoxc.Com64.Global.CpuName(), CMenuId, cnn);
-                        Dictionary<string, string> tmpColList = global::JaldeFen.Adoxc.Com64.Global.CMNameChange.CMColNameList(CMenuId);
+                        string cmType = Global.CMNameChange.CMNewTableName(tableName_CM);   //轉換資料類型..
+                        string CMenuId = Global.CMTableDefine.CMenuID(cmType);
+                        CMSysLog.AddTableUseCount(Global.ProgID, "0", Global.CpuName(), CMenuId, cnn);
+                        Dictionary<string, string> tmpColList = Global.CMNameChange.CMColNameList(CMenuId);
                         foreach (var orgCol in tmpColList.Keys.ToArray())
                         {
                             FormatSQL = FormatSQL.Replace(std_table_name + "." + orgCol, std_table_name + "." + tmpColList[orgCol]);
                             FormatSQL = FormatSQL.Replace(std_table_name + ".[" + orgCol + "]", std_table_name + ".[" + tmpColList[orgCol] + "]");
                         }
-                        string good_table_name = Global.CMTableDefine.ViewName(cmType);   //Table CMCode
-                        if (good_table_name == "")
+                        string viewName = Global.CMTableDefine.ViewName(cmType);   //Table CMCode
+                        if (viewName == "")
                         {
                             Global.Log("找不到的資料表名稱~" + cmType);
                             continue; //如果找不到對應的表格名稱則跳過不替換TableName
                         }
-                        good_table_name = Expansion.DeBrackets(DalbeNo.Kernel.DB.DeCMCode(good_table_name));
-                        viewName2Display[good_table_name] = tableName_CM;
-                        FormatSQL = FormatSQL.Replace(std_table_name, "[" + good_table_name + "]");
+                        viewName = Expansion.DeBrackets(DB.DeCMCode(viewName));
+                        viewName2Display[viewName] = tableName_CM;
+                        FormatSQL = FormatSQL.Replace(std_table_name, "[" + viewName + "]");
                     }
                 }
                 Global.pGroup_FormatSQL(ref FormatSQL);
@@ -351,7 +351,7 @@ namespace JaldeFen.Adoxc.Com64
 
         public String[] ErrorLog()
         {
-            return global::JaldeFen.Adoxc.Com64.Global.GetLog();
+            return Global.GetLog();
         }
     }
 }
