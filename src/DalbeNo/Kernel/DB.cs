@@ -70,7 +70,7 @@ namespace DalbeNo.Kernel
                 DataAdapter[PureTableName].Dispose();
                 DataAdapter.Remove(PureTableName);
             }
-            SqlDataAdapter da = new SqlDataAdapter("select * from " + TableName, DalbeNo.Kernel.DB.GlobalConn);
+            SqlDataAdapter da = new SqlDataAdapter("select * from " + TableName, GlobalConn);
             SqlCommandBuilder cb = new SqlCommandBuilder(da);
             da.InsertCommand = cb.GetInsertCommand();
             da.UpdateCommand = cb.GetUpdateCommand();
@@ -168,9 +168,9 @@ namespace DalbeNo.Kernel
         /// </remarks>
         public static string GetCMServerConnString(string DBName)
         {
-            string pwd = DeCMCode(DalbeNo.Kernel.Util.VBGetSetting("Jaldefen", "clientdata", "UserPwd"));
-            string uid = DeCMCode(DalbeNo.Kernel.Util.VBGetSetting("Jaldefen", "clientdata", "UserId"));
-            string serverName = DeCMCode(DalbeNo.Kernel.Util.VBGetSetting("Jaldefen", "clientdata", "servername"));
+            string pwd = DeCMCode(Util.VBGetSetting("Jaldefen", "clientdata", "UserPwd"));
+            string uid = DeCMCode(Util.VBGetSetting("Jaldefen", "clientdata", "UserId"));
+            string serverName = DeCMCode(Util.VBGetSetting("Jaldefen", "clientdata", "servername"));
             return "Data Source=" + serverName + ";Initial Catalog=" + DBName + ";Persist Security Info=True;User ID=" + uid + ";Password=" + pwd;
         }
         /// <summary>
@@ -244,7 +244,7 @@ namespace DalbeNo.Kernel
             try
             {
                 string str = "";
-                int val_Renamed = 0;
+                int charCode = 0;
                 double b = 2.3;
 
                 Encoding big5 = Encoding.GetEncoding("Big5");
@@ -253,17 +253,17 @@ namespace DalbeNo.Kernel
                 for (int i = 0; i < chAry.Length - 1; i++)
                 {
                     if (chAry[i] == "") continue;
-                    val_Renamed = (int)Math.Round(Convert.ToDouble(chAry[i]));
-                    val_Renamed = (int)Math.Round(val_Renamed / b / (i + 1));
-                    if ((val_Renamed & 0xFF00) != 0)
+                    charCode = (int)Math.Round(Convert.ToDouble(chAry[i]));
+                    charCode = (int)Math.Round(charCode / b / (i + 1));
+                    if ((charCode & 0xFF00) != 0)
                     {
-                        byte[] big5Bytes = { (byte)((val_Renamed & 0xFF00) >> 8), (byte)(val_Renamed & 0xFF) };
+                        byte[] big5Bytes = { (byte)((charCode & 0xFF00) >> 8), (byte)(charCode & 0xFF) };
                         string big5Str = big5.GetString(big5Bytes);
                         str = str + big5Str;
                     }
                     else
                     {
-                        str = str + ((char)val_Renamed).ToString();
+                        str = str + ((char)charCode).ToString();
                     }
                 }
 
@@ -302,14 +302,14 @@ namespace DalbeNo.Kernel
                     if (byteD[I] >= 128)
                     {
                         tmpI = (Int16)(byteD[I] * 256 + byteD[I + 1]);
-                        tmpStr2 = tmpStr2 + (X * tmpI * b).ToString("G").ToString() + "S";
+                        tmpStr2 = tmpStr2 + (X * tmpI * b).ToString("G") + "S";
                         I = I + 2;
                         X = X + 1;
                     }
                     else
                     {
-                        tmpI = (Int16)(byteD[I]);
-                        tmpStr2 = tmpStr2 + (X * tmpI * b).ToString("G").ToString() + "S";
+                        tmpI = byteD[I];
+                        tmpStr2 = tmpStr2 + (X * tmpI * b).ToString("G") + "S";
                         I = I + 1;
                         X = X + 1;
                     }
@@ -329,7 +329,7 @@ namespace DalbeNo.Kernel
         public static void DeDataTableCMCode(DataTable dt, string enCodeColumns)
         {
             List<string> dtColumns = new List<string>();
-            List<int> d1lColumnsIndex = new List<int>();
+            List<int> deCodeColumnsIndex = new List<int>();
             dtColumns.AddRange(enCodeColumns.Split(';'));
             dtColumns.Sort();
 
@@ -337,16 +337,16 @@ namespace DalbeNo.Kernel
             {
                 if (dtColumns.BinarySearch(dt.Columns[i].Caption) >= 0)
                 {
-                    d1lColumnsIndex.Add(i);
+                    deCodeColumnsIndex.Add(i);
                 }
             }
 
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 DataRow dr = dt.Rows[i];
-                for (int j = 0; j < d1lColumnsIndex.Count; j++)
+                for (int j = 0; j < deCodeColumnsIndex.Count; j++)
                 {
-                    dr[d1lColumnsIndex[j]] = DalbeNo.Kernel.DB.DeCMCode(dr[d1lColumnsIndex[j]].ToString());
+                    dr[deCodeColumnsIndex[j]] = DeCMCode(dr[deCodeColumnsIndex[j]].ToString());
                 }
             }
         }
